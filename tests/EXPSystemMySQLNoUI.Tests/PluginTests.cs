@@ -21,6 +21,11 @@ namespace EXPSystemMySQLNoUI.Tests
     {
         private readonly Plugin plugin = new Plugin();
 
+        private static int testCount;
+
+        // Delayed calls of earlier tests still run: each test has its own UserIDs.
+        private readonly string prefix = "test" + ++testCount + "-";
+
         private readonly StringWriter log = new StringWriter();
 
         public PluginTests()
@@ -42,17 +47,21 @@ namespace EXPSystemMySQLNoUI.Tests
             }
         }
 
-        private static Player Join(string id, RoleTypeId role, string nickname = "nick")
+        private Player Join(string id, RoleTypeId role, string nickname = "nick")
         {
-            var player = new Player("test" + id, nickname, role);
+            var player = new Player(prefix + id, nickname, role);
             Player.List.Add(player);
             return player;
         }
 
         private static int Exp(Player player) => DataBase.PlayerEXP.TryGetValue(player.UserId, out var xp) ? xp : 0;
 
-        private static DataRowCollection Rows(string userId) =>
-            DataBase.ReadData("SELECT * FROM serverexp WHERE UserID=@UserID", new MySqlParameter("@UserID", userId)).Rows;
+        private DataRowCollection Rows(string id) =>
+            DataBase.ReadData("SELECT * FROM serverexp WHERE UserID=@UserID", new MySqlParameter("@UserID", prefix + id)).Rows;
+
+        private void Insert(string id, int level, int xp) =>
+            DataBase.UpdateData("INSERT INTO serverexp (UserID,NickName,LVL,XP) VALUES (@UserID,'old',@LVL,@XP)",
+                new MySqlParameter("@UserID", prefix + id), new MySqlParameter("@LVL", level), new MySqlParameter("@XP", xp));
 
         [Fact]
         public void EnableSubscribesAndDisableUnsubscribes()
@@ -73,8 +82,8 @@ namespace EXPSystemMySQLNoUI.Tests
             var classD = Join("2", RoleTypeId.ClassD);
             Handlers.Player.OnHandcuffing(new HandcuffingEventArgs { Player = cuffer, Target = classD });
             classD.IsCuffed = true;
-            DataBase.PlayerEXP["test3"] = DataBase.PlayerLVL["test3"] = 1;
-            DataBase.PlayerNickName["test3"] = "nick";
+            DataBase.PlayerEXP["x"] = DataBase.PlayerLVL["x"] = 1;
+            DataBase.PlayerNickName["x"] = "nick";
             Handlers.Server.OnWaitingForPlayers();
             Assert.Empty(DataBase.PlayerEXP);
             Assert.Empty(DataBase.PlayerLVL);
@@ -86,12 +95,12 @@ namespace EXPSystemMySQLNoUI.Tests
         [Fact]
         public void JoinOfKnownUserLoadsLevelAndUpdatesNickName()
         {
-            DataBase.UpdateData("INSERT INTO serverexp (UserID,NickName,LVL,XP) VALUES ('test1','old',3,500)");
+            Insert("1", 3, 500);
             var player = Join("1", RoleTypeId.ClassD, "新名字");
             Handlers.Player.OnVerified(new VerifiedEventArgs { Player = player });
             Assert.Equal("[Lv.3]新名字", player.CustomName);
-            Assert.Equal(500, DataBase.PlayerEXP["test1"]);
-            Assert.Equal("新名字", Rows("test1")[0]["NickName"]);
+            Assert.Equal(500, Exp(player));
+            Assert.Equal("新名字", Rows("1")[0]["NickName"]);
         }
 
         [Fact]
@@ -102,9 +111,9 @@ namespace EXPSystemMySQLNoUI.Tests
             Handlers.Player.OnVerified(new VerifiedEventArgs { Player = player });
             Handlers.Player.OnVerified(new VerifiedEventArgs { Player = nameless });
             Assert.Equal("[获取中]new", player.CustomName);
-            Assert.Equal(0, (int)Rows("test1")[0]["LVL"]);
-            Assert.Equal(0, (int)Rows("test1")[0]["XP"]);
-            Assert.Empty(Rows("test2"));
+            Assert.Equal(0, (int)Rows("1")[0]["LVL"]);
+            Assert.Equal(0, (int)Rows("1")[0]["XP"]);
+            Assert.Empty(Rows("2"));
             Thread.Sleep(3300);
             Assert.Equal("[Lv.0]new", player.CustomName);
             Assert.Null(nameless.CustomName);
@@ -113,17 +122,18 @@ namespace EXPSystemMySQLNoUI.Tests
         [Fact]
         public void LeaveWritesBackOnlyExistingRows()
         {
-            DataBase.UpdateData("INSERT INTO serverexp (UserID,NickName,LVL,XP) VALUES ('test1','old',0,0)");
+            Insert("1", 0, 0);
             var player = Join("1", RoleTypeId.ClassD, "leaver");
-            var stranger = Join("2", RoleTypeId.ClassD);
-            DataBase.PlayerEXP["test1"] = 400;
-            DataBase.PlayerLVL["test1"] = 2;
-            DataBase.PlayerEXP["test2"] = DataBase.PlayerLVL["test2"] = 0;
+            var stranger = Join("2", RoleTypeId.ClassD, "stranger");
+            DataBase.PlayerEXP[player.UserId] = 400;
+            DataBase.PlayerLVL[player.UserId] = 2;
+            DataBase.PlayerEXP[stranger.UserId] = DataBase.PlayerLVL[stranger.UserId] = 0;
             Handlers.Player.OnLeft(new LeftEventArgs { Player = player });
             Handlers.Player.OnLeft(new LeftEventArgs { Player = stranger });
-            var row = Rows("test1")[0];
+            var row = Rows("1")[0];
             Assert.Equal(("leaver", 400, 2), ((string)row["NickName"], (int)row["XP"], (int)row["LVL"]));
-            Assert.Empty(Rows("test2"));
+            Assert.Empty(Rows("2"));
+            Assert.DoesNotContain("已经上传玩家stranger", log.ToString());
         }
 
         [Fact]
@@ -132,15 +142,15 @@ namespace EXPSystemMySQLNoUI.Tests
             plugin.Config.OverrideExp = 3;
             var cached = Join("1", RoleTypeId.ClassD, "a");
             var uncached = Join("2", RoleTypeId.ClassD, "b");
-            DataBase.PlayerEXP["test1"] = 100;
+            DataBase.PlayerEXP[cached.UserId] = 250;
             DataBase.AddExp(cached, 20);
             DataBase.AddExp(uncached, 100);
-            Assert.Equal(160, Exp(cached));
+            Assert.Equal(310, Exp(cached));
             Assert.Equal(300, Exp(uncached));
             Thread.Sleep(1300);
-            Assert.Equal(1, DataBase.PlayerLVL["test1"]);
-            Assert.Equal("[Lv.1]a", cached.CustomName);
-            Assert.Equal(2, DataBase.PlayerLVL["test2"]);
+            Assert.Equal(2, DataBase.PlayerLVL[cached.UserId]);
+            Assert.Equal("[Lv.2]a", cached.CustomName);
+            Assert.Equal(2, DataBase.PlayerLVL[uncached.UserId]);
             Assert.Null(uncached.CustomName);
         }
 
@@ -222,8 +232,8 @@ namespace EXPSystemMySQLNoUI.Tests
         public void DataBaseRunsParameterisedSql()
         {
             DataBase.UpdateData("INSERT INTO serverexp (UserID,NickName) VALUES (@UserID,@NickName)",
-                new MySqlParameter("@UserID", "test1"), new MySqlParameter("@NickName", "O'Brien 小明"));
-            Assert.Equal("O'Brien 小明", Rows("test1")[0]["NickName"]);
+                new MySqlParameter("@UserID", prefix + "1"), new MySqlParameter("@NickName", "O'Brien 小明"));
+            Assert.Equal("O'Brien 小明", Rows("1")[0]["NickName"]);
         }
     }
 }

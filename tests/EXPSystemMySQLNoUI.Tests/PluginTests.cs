@@ -120,20 +120,24 @@ namespace EXPSystemMySQLNoUI.Tests
         }
 
         [Fact]
-        public void LeaveWritesBackOnlyExistingRows()
+        public void LeaveWritesBackOnlyLoadedPlayersWithRows()
         {
             Insert("1", 0, 0);
             var player = Join("1", RoleTypeId.ClassD, "leaver");
             var stranger = Join("2", RoleTypeId.ClassD, "stranger");
+            Insert("3", 2, 400);
+            var uncached = Join("3", RoleTypeId.ClassD, "");
             DataBase.PlayerEXP[player.UserId] = 400;
             DataBase.PlayerLVL[player.UserId] = 2;
             DataBase.PlayerEXP[stranger.UserId] = DataBase.PlayerLVL[stranger.UserId] = 0;
             Handlers.Player.OnLeft(new LeftEventArgs { Player = player });
             Handlers.Player.OnLeft(new LeftEventArgs { Player = stranger });
+            Handlers.Player.OnLeft(new LeftEventArgs { Player = uncached });
             var row = Rows("1")[0];
             Assert.Equal(("leaver", 400, 2), ((string)row["NickName"], (int)row["XP"], (int)row["LVL"]));
             Assert.Empty(Rows("2"));
             Assert.DoesNotContain("已经上传玩家stranger", log.ToString());
+            Assert.Equal(("old", 400, 2), ((string)Rows("3")[0]["NickName"], (int)Rows("3")[0]["XP"], (int)Rows("3")[0]["LVL"]));
         }
 
         [Fact]

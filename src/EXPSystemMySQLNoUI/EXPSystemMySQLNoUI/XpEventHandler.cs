@@ -113,7 +113,7 @@ namespace EXPSystemMySQLNoUI
 
                         System.Data.DataTable data = API.DataBase.ReadData(sql, new MySqlParameter("@UserID", ev.Player.UserId));
                         //更新昵称
-                        if (data.Rows.Count > 0)
+                        if (data.Rows.Count > 0 && API.DataBase.PlayerEXP.ContainsKey(ev.Player.UserId))
                         {
                             string updatasql = String.Format(@"UPDATE {0} SET NickName=@NickName,XP=@XP,LVL=@LVL WHERE UserID=@UserID;", Plugin.Instance.Config.XPTables);
                             API.DataBase.UpdateData(updatasql, new MySqlParameter("@NickName", ev.Player.Nickname), new MySqlParameter("@XP", value1), new MySqlParameter("@LVL", value2), new MySqlParameter("@UserID", ev.Player.UserId));

@@ -137,7 +137,8 @@ namespace EXPSystemMySQLNoUI.Tests
             Assert.Equal(("leaver", 400, 2), ((string)row["NickName"], (int)row["XP"], (int)row["LVL"]));
             Assert.Empty(Rows("2"));
             Assert.DoesNotContain("已经上传玩家stranger", log.ToString());
-            Assert.Equal(("old", 400, 2), ((string)Rows("3")[0]["NickName"], (int)Rows("3")[0]["XP"], (int)Rows("3")[0]["LVL"]));
+            row = Rows("3")[0];
+            Assert.Equal(("old", 400, 2), ((string)row["NickName"], (int)row["XP"], (int)row["LVL"]));
         }
 
         [Fact]

@@ -53,16 +53,16 @@ namespace EXPSystemMySQLNoUI
 
                             string xpStr = data.Rows[0]["XP"].ToString();
 
-                            string userName = data.Rows[0]["LVL"].ToString();
+                            string lvlStr = data.Rows[0]["LVL"].ToString();
 
                             xp = int.Parse(xpStr);
-                            LVL = int.Parse(userName);
+                            LVL = int.Parse(lvlStr);
                             API.DataBase.PlayerEXP[ev.Player.UserId] = xp;
                             API.DataBase.PlayerLVL[ev.Player.UserId] = LVL;
                             ev.Player.CustomName = string.Format("[Lv.{0}]{1}", LVL, ev.Player.Nickname);
-                            string nickName = "UPDATE " + Plugin.Instance.Config.XPTables + " SET NickName=@NickName WHERE UserID=@UserID";
+                            string nickNameSql = "UPDATE " + Plugin.Instance.Config.XPTables + " SET NickName=@NickName WHERE UserID=@UserID";
 
-                            API.DataBase.UpdateData(nickName, new MySqlParameter("@NickName", ev.Player.Nickname), new MySqlParameter("@UserID", ev.Player.UserId));
+                            API.DataBase.UpdateData(nickNameSql, new MySqlParameter("@NickName", ev.Player.Nickname), new MySqlParameter("@UserID", ev.Player.UserId));
                         }
                         else
                         {
@@ -94,15 +94,15 @@ namespace EXPSystemMySQLNoUI
         {
             if (ev.Player != null)
             {
-                int value1;
-                if (API.DataBase.PlayerEXP.TryGetValue(ev.Player.UserId, out value1))
+                int xp;
+                if (API.DataBase.PlayerEXP.TryGetValue(ev.Player.UserId, out xp))
                 {
-                    value1 = API.DataBase.PlayerEXP[ev.Player.UserId];
+                    xp = API.DataBase.PlayerEXP[ev.Player.UserId];
                 }
-                int value2;
-                if (API.DataBase.PlayerEXP.TryGetValue(ev.Player.UserId, out value2))
+                int lvl;
+                if (API.DataBase.PlayerEXP.TryGetValue(ev.Player.UserId, out lvl))
                 {
-                    value2 = API.DataBase.PlayerLVL[ev.Player.UserId];
+                    lvl = API.DataBase.PlayerLVL[ev.Player.UserId];
                 }
 
                 try
@@ -115,8 +115,8 @@ namespace EXPSystemMySQLNoUI
                         //更新昵称
                         if (data.Rows.Count > 0 && API.DataBase.PlayerEXP.ContainsKey(ev.Player.UserId))
                         {
-                            string updatasql = String.Format(@"UPDATE {0} SET NickName=@NickName,XP=@XP,LVL=@LVL WHERE UserID=@UserID;", Plugin.Instance.Config.XPTables);
-                            API.DataBase.UpdateData(updatasql, new MySqlParameter("@NickName", ev.Player.Nickname), new MySqlParameter("@XP", value1), new MySqlParameter("@LVL", value2), new MySqlParameter("@UserID", ev.Player.UserId));
+                            string updateSql = String.Format(@"UPDATE {0} SET NickName=@NickName,XP=@XP,LVL=@LVL WHERE UserID=@UserID;", Plugin.Instance.Config.XPTables);
+                            API.DataBase.UpdateData(updateSql, new MySqlParameter("@NickName", ev.Player.Nickname), new MySqlParameter("@XP", xp), new MySqlParameter("@LVL", lvl), new MySqlParameter("@UserID", ev.Player.UserId));
                             Log.Info("已经上传玩家" + ev.Player.Nickname + "的经验数据至数据库");
                         }
                     }

@@ -97,9 +97,9 @@ namespace EXPSystemMySQLNoUI.API
                     Timing.CallDelayed(1f, () =>
                     {
 
-                        var value = PlayerEXP[p.UserId] / 150;
-                        PlayerLVL[p.UserId] = value;
-                        p.CustomName = string.Format("[Lv.{0}]{1}", value, p.Nickname);
+                        var lvl = PlayerEXP[p.UserId] / 150;
+                        PlayerLVL[p.UserId] = lvl;
+                        p.CustomName = string.Format("[Lv.{0}]{1}", lvl, p.Nickname);
                     });
                 }
                 else
@@ -108,8 +108,8 @@ namespace EXPSystemMySQLNoUI.API
                     PlayerEXP[p.UserId] = exp;
                     Timing.CallDelayed(1f, () =>
                     {
-                        var value = PlayerEXP[p.UserId] / 150;
-                        PlayerLVL[p.UserId] = value;
+                        var lvl = PlayerEXP[p.UserId] / 150;
+                        PlayerLVL[p.UserId] = lvl;
                     });
                 }
             }

@@ -95,10 +95,7 @@ namespace EXPSystemMySQLNoUI
             if (ev.Player != null)
             {
                 int xp;
-                if (API.DataBase.PlayerEXP.TryGetValue(ev.Player.UserId, out xp))
-                {
-                    xp = API.DataBase.PlayerEXP[ev.Player.UserId];
-                }
+                API.DataBase.PlayerEXP.TryGetValue(ev.Player.UserId, out xp);
                 int lvl;
                 if (API.DataBase.PlayerEXP.TryGetValue(ev.Player.UserId, out lvl))
                 {

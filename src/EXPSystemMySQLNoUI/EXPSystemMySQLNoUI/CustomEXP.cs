@@ -28,64 +28,60 @@ namespace EXPSystemMySQLNoUI
 
         public override void OnEnabled()
         {
-            {
-                base.OnEnabled();
-                Log.Info("经验系统插件MySQLNoUI已开~By lorrovex");
-                Instance = this;
-                Singleton = this;
+            base.OnEnabled();
+            Log.Info("经验系统插件MySQLNoUI已开~By lorrovex");
+            Instance = this;
+            Singleton = this;
 
 
-                xpEventHandler = new XpEventHandler();
-                dataBase = new DataBase();
+            xpEventHandler = new XpEventHandler();
+            dataBase = new DataBase();
 
-                Server.WaitingForPlayers += xpEventHandler.Waitingforplayer;
-                Player.Verified += xpEventHandler.Verified;
+            Server.WaitingForPlayers += xpEventHandler.Waitingforplayer;
+            Player.Verified += xpEventHandler.Verified;
 
-                Player.Left += xpEventHandler.OnPlayerLeft;
+            Player.Left += xpEventHandler.OnPlayerLeft;
 
-                Player.Escaping += xpEventHandler.Escaping;
+            Player.Escaping += xpEventHandler.Escaping;
 
-                Player.EnteringPocketDimension += xpEventHandler.PlayerEnterPocket;
-                Player.FailingEscapePocketDimension += xpEventHandler.PlayerDieInPocket;
-                
+            Player.EnteringPocketDimension += xpEventHandler.PlayerEnterPocket;
+            Player.FailingEscapePocketDimension += xpEventHandler.PlayerDieInPocket;
+            
 
-                Scp049.Attacking += xpEventHandler.Scp049Attacking;
+            Scp049.Attacking += xpEventHandler.Scp049Attacking;
 
-                Player.Dying += xpEventHandler.Dying;
+            Player.Dying += xpEventHandler.Dying;
 
-                Player.Handcuffing += xpEventHandler.Handcuffing;
+            Player.Handcuffing += xpEventHandler.Handcuffing;
 
-                Scp079.GainingExperience += xpEventHandler.GainingExperience;
-            }
+            Scp079.GainingExperience += xpEventHandler.GainingExperience;
         }
 
         public override void OnDisabled()
         {
-            {
-                base.OnDisabled();
-                Server.WaitingForPlayers -= xpEventHandler.Waitingforplayer;
-                Player.Verified -= xpEventHandler.Verified;
-                Player.Left -= xpEventHandler.OnPlayerLeft;
+            base.OnDisabled();
+            Server.WaitingForPlayers -= xpEventHandler.Waitingforplayer;
+            Player.Verified -= xpEventHandler.Verified;
+            Player.Left -= xpEventHandler.OnPlayerLeft;
 
-                Player.Escaping -= xpEventHandler.Escaping;
+            Player.Escaping -= xpEventHandler.Escaping;
 
-                Player.EnteringPocketDimension -= xpEventHandler.PlayerEnterPocket;
-                Player.FailingEscapePocketDimension -= xpEventHandler.PlayerDieInPocket;
+            Player.EnteringPocketDimension -= xpEventHandler.PlayerEnterPocket;
+            Player.FailingEscapePocketDimension -= xpEventHandler.PlayerDieInPocket;
 
-                Scp049.Attacking -= xpEventHandler.Scp049Attacking;
+            Scp049.Attacking -= xpEventHandler.Scp049Attacking;
 
-                Player.Dying -= xpEventHandler.Dying;
+            Player.Dying -= xpEventHandler.Dying;
 
-                Player.Handcuffing -= xpEventHandler.Handcuffing;
+            Player.Handcuffing -= xpEventHandler.Handcuffing;
 
-                Scp079.GainingExperience -= xpEventHandler.GainingExperience;
+            Scp079.GainingExperience -= xpEventHandler.GainingExperience;
 
-                Instance = null;
-                Singleton = null;
+            Instance = null;
+            Singleton = null;
 
-                xpEventHandler = null;
-                dataBase = null;
-            }
+            xpEventHandler = null;
+            dataBase = null;
         }
     }
     public class Config : IConfig
